@@ -139,9 +139,10 @@ namespace Tests
                 .Where(part => part.transform.parent.name == boneName).Select(part => part.name).OrderBy(name => name).ToArray();
 
             skinController.ApplySkin(1);
+            DynamicBone ear = Bone("DekuEar_L(Clone)").GetComponent<DynamicBone>();
             skinController.ApplySkin(1);
             Assert.Equal(new[] { "DekuEar_L(Clone)", "DekuEar_R(Clone)" }, Parts("Head"));
-            DynamicBone ear = Bone("DekuEar_L(Clone)").GetComponent<DynamicBone>();
+            Assert.Same(ear, Bone("DekuEar_L(Clone)").GetComponent<DynamicBone>());
             Assert.Same(Bone("EarBase_L"), ear.m_Root);
             Assert.Equal((0.8f, 0.3f, 0.2f, DynamicBone.FreezeAxis.X), (ear.m_Damping, ear.m_Elasticity, ear.m_Stiffness, ear.m_FreezeAxis));
             Assert.Equal(defaultBones, Program.BodyRenderer(model).bones);
