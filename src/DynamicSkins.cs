@@ -148,12 +148,7 @@ namespace RuneFoxMods.DynamicSkins
             for (int i = worn.parts.Count - 1; i >= 0; i--)
             {
                 var (modification, instance, boneCount) = worn.parts[i];
-                foreach (SkinnedMeshRenderer renderer in AffectedRenderers(model, modification))
-                {
-                    List<Transform> bones = renderer.bones.ToList();
-                    bones.RemoveRange(modification.index, boneCount);
-                    renderer.bones = bones.ToArray();
-                }
+                EditBones(model, modification, bones => bones.RemoveRange(modification.index, boneCount));
                 UnityEngine.Object.Destroy(instance);
             }
         }
@@ -164,12 +159,7 @@ namespace RuneFoxMods.DynamicSkins
             GameObject instance = UnityEngine.Object.Instantiate(modification.prefab, parent, false);
             Transform[] partTransforms = instance.GetComponentsInChildren<Transform>(true);
             worn.parts.Add((modification, instance, partTransforms.Length));
-            foreach (SkinnedMeshRenderer renderer in AffectedRenderers(model, modification))
-            {
-                List<Transform> bones = renderer.bones.ToList();
-                bones.InsertRange(modification.index, partTransforms);
-                renderer.bones = bones.ToArray();
-            }
+            EditBones(model, modification, bones => bones.InsertRange(modification.index, partTransforms));
             DynamicBoneData data = modification.dynamicBoneData;
             if (data == null)
             {
@@ -195,9 +185,19 @@ namespace RuneFoxMods.DynamicSkins
             dynamicBone.m_FreezeAxis = data.freezeAxis;
         }
 
-        private static IEnumerable<SkinnedMeshRenderer> AffectedRenderers(GameObject model, Modification modification)
+        /// <summary>Edits the bone list of each of the model's skinned renderers, where the part affects the base model.</summary>
+        private static void EditBones(GameObject model, Modification modification, Action<List<Transform>> edit)
         {
-            return modification.affectsBaseModel ? model.GetComponentsInChildren<SkinnedMeshRenderer>(true) : Enumerable.Empty<SkinnedMeshRenderer>();
+            if (!modification.affectsBaseModel)
+            {
+                return;
+            }
+            foreach (SkinnedMeshRenderer renderer in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                List<Transform> bones = renderer.bones.ToList();
+                edit(bones);
+                renderer.bones = bones.ToArray();
+            }
         }
     }
 }
