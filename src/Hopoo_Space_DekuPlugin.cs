@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
@@ -8,10 +7,7 @@ using System.Reflection;
 using UnityEngine;
 using RoR2;
 using MonoMod.RuntimeDetour;
-using System.Security.Permissions;
 using UnityEngine.AddressableAssets;
-using RoR2.Skills;
-using RoR2.Items;
 using RoR2.ContentManagement;
 using MonoMod.RuntimeDetour.HookGen;
 using UnityEngine.Rendering;

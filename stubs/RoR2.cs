@@ -153,13 +153,3 @@ namespace RoR2.ContentManagement
         public static UnlockableDef[] unlockableDefs = new UnlockableDef[0];
     }
 }
-
-namespace RoR2.Skills
-{
-    public class SkillDef : ScriptableObject { }
-}
-
-namespace RoR2.Items
-{
-    public static class ContagiousItemManager { }
-}
