@@ -172,11 +172,10 @@ namespace Hopoo_Space_Deku
             internal void BeforeStart()
             {
                 _DynamicSkinManager.InstanceLogger = Hopoo_Space_DekuPlugin.Instance.Logger;
-                var test = new Hook(
+                new Hook(
                     typeof(SkinDef).GetMethod("Apply"),
                     (Action<Action<SkinDef, GameObject>, SkinDef, GameObject>)_DynamicSkinManager.SkinDefApply
-                    );
-                test.Apply();
+                    ).Apply();
             }
 
             internal void AfterStart()
