@@ -234,9 +234,9 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
+                    Vector3.zero,
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
                     },
@@ -258,9 +258,9 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
+                    Vector3.zero,
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
                     },
@@ -283,9 +283,9 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
+                    Vector3.zero,
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
                     },
@@ -309,8 +309,8 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
                     new Vector3(0.0f, -0.04f, 0.0f),
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
@@ -334,8 +334,8 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
                     new Vector3(0.0f, 0.0f, -0.01f),
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
@@ -358,8 +358,8 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
                     new Vector3(0.0f, 0.0f, -0.01f),
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
@@ -383,8 +383,8 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
                     new Vector3(0.0f, 0.0f, -0.01f),
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {
@@ -407,8 +407,8 @@ namespace Hopoo_Space_Deku
                     0.0f,
                     null,
                     0.0f,
-                    new Vector3(0.0f, 0.0f, 0.0f),
-                    new Vector3(0.0f, 0.0f, 0.0f),
+                    Vector3.zero,
+                    Vector3.zero,
                     new Vector3(0.0f, 0.0f, -0.01f),
                     new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>
                     {

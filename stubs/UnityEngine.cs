@@ -167,6 +167,8 @@ namespace UnityEngine
 
     public struct Vector3
     {
+        public static readonly Vector3 zero = new Vector3(0f, 0f, 0f);
+
         public float x, y, z;
 
         public Vector3(float x, float y, float z)
