@@ -463,7 +463,7 @@ namespace Hopoo_Space_Deku
             }
         }
 
-        #region Skin Approach 2
+        #region Skins
         private static event EventHandler<SkinAddedArgs> DekuBodySpaceDekuSkinAddedEvent;
 
         private static event EventHandler<SkinAddedArgs> DekuBodySpaceDekuMasterySkinAddedEvent;
